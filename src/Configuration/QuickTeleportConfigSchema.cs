@@ -1,5 +1,5 @@
 using BepInEx.Configuration;
-using Branomex.Shared.ConfigurationUi;
+using Odinplus.Shared.ConfigurationUi;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

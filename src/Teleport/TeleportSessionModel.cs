@@ -21,9 +21,9 @@ public enum ArrivalSafety
 /// </summary>
 public readonly struct TeleportProfile
 {
-    public TeleportProfile(bool isPortal, float fadeTime, float loadSafetyDelay, ArrivalSafety arrivalSafety)
+    public TeleportProfile(bool usePortalProfile, float fadeTime, float loadSafetyDelay, ArrivalSafety arrivalSafety)
     {
-        IsPortal = isPortal;
+        IsPortal = usePortalProfile;
         FadeTime = Math.Max(0f, fadeTime);
         LoadSafetyDelay = Math.Max(0f, loadSafetyDelay);
         ArrivalSafety = arrivalSafety;
