@@ -139,6 +139,23 @@ namespace QuickTeleport.Patches
         }
     }
 
+    [HarmonyPatch(typeof(Player), nameof(Player.RPC_TeleportTo))]
+    internal static class PlayerRpcTeleportToPatch
+    {
+        [HarmonyPrefix]
+        private static void Prefix(out IDisposable __state)
+        {
+            __state = ExcludedTeleportContext.BeginRoutedTeleport();
+        }
+
+        [HarmonyFinalizer]
+        private static Exception Finalizer(IDisposable __state, Exception __exception)
+        {
+            __state?.Dispose();
+            return __exception;
+        }
+    }
+
     [HarmonyPatch(typeof(Player), nameof(Player.TeleportTo))]
     internal static class PlayerTeleportToPatch
     {
@@ -148,6 +165,11 @@ namespace QuickTeleport.Patches
             // Only successful teleports of the local player start a session. Distant teleports
             // made while an excluded context is open (map debug teleport, console command) keep
             // their original timing.
+            if (__result && Player.m_localPlayer == __instance && distantTeleport && ExcludedTeleportContext.IsActive)
+            {
+                QuickTeleportPlugin.LogExcludedTeleport(ExcludedTeleportContext.ActiveReason);
+            }
+
             if (!__result ||
                 Player.m_localPlayer != __instance ||
                 (distantTeleport && ExcludedTeleportContext.IsActive) ||
