@@ -163,8 +163,8 @@ namespace QuickTeleport.Patches
         private static void Postfix(Player __instance, bool distantTeleport, bool __result)
         {
             // Only successful teleports of the local player start a session. Distant teleports
-            // made while an excluded context is open (map debug teleport, console command) keep
-            // their original timing.
+            // made while an excluded context is open (map debug teleport, console command, routed
+            // RPC_TeleportTo) keep their original timing, and the reason is logged.
             if (__result && Player.m_localPlayer == __instance && distantTeleport && ExcludedTeleportContext.IsActive)
             {
                 QuickTeleportPlugin.LogExcludedTeleport(ExcludedTeleportContext.ActiveReason);
