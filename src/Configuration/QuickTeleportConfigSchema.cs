@@ -1,4 +1,3 @@
-using BepInEx.Configuration;
 using Odinplus.Shared.ConfigurationUi;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,5 @@
-using BepInEx;
 using HarmonyLib;
 using QuickTeleport.Teleport;
-using ServerSync;
 using System;
 
 namespace QuickTeleport.Teleport
