@@ -302,7 +302,7 @@ namespace QuickTeleport.Patches
     }
 
     [HarmonyPatch(typeof(Terminal), nameof(Terminal.TryRunCommand))]
-    internal static class TerminalQuickTeleportPatch
+    internal static class TerminalTryRunCommandPatch
     {
         [HarmonyPrefix]
         private static void Prefix(string __0, out IDisposable __state)
