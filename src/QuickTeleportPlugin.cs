@@ -74,7 +74,7 @@ namespace QuickTeleport
         private static ConfigEntry<bool>? _enableFasterDungeons;
         private static ConfigEntry<float>? _dungeonFadeTime;
         private static ConfigEntry<float>? _dungeonLoadSafetyDelay;
-        private static ConfigEntry<Teleport.ArrivalSafety>? _arrivalSafety;
+        private static ConfigEntry<ArrivalSafety>? _arrivalSafety;
         public string HandleUiConfigRequestV1(string request)
         {
             EnsureUi();
@@ -329,7 +329,7 @@ namespace QuickTeleport
             _dungeonLoadSafetyDelay = BindLocal("Dungeons", "Dungeon Load Safety Delay", 0f,
                 "Extra time to wait after a dungeon has loaded. Leave at 0 for the fastest normal dungeon transition.",
                 new AcceptableValueRange<float>(0f, 2f));
-            _arrivalSafety = BindLocal("Safety", "Arrival Safety", QuickTeleport.Teleport.ArrivalSafety.FullWorld,
+            _arrivalSafety = BindLocal("Safety", "Arrival Safety", ArrivalSafety.FullWorld,
                 "Choose what must load before arrival: FullWorld (recommended; terrain and objects), TerrainOnly (faster; objects may appear late), or Immediate (fastest; world may still load).");
             }
             finally
