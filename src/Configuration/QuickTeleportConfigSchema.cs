@@ -90,24 +90,24 @@ namespace QuickTeleport.Configuration
             {
                 // The label is the text after the first slash, so "Portals/Portal Fade Time" gives
                 // "Portal Fade Time".
-                var part = key.Substring(key.IndexOf('/') + 1);
+                var label = key.Substring(key.IndexOf('/') + 1);
                 var numeric = key.EndsWith("Fade Time", StringComparison.Ordinal) || key.EndsWith("Safety Delay", StringComparison.Ordinal);
                 var toggle = key.EndsWith("Enable Quick Teleport", StringComparison.Ordinal) || key.EndsWith("Enable Faster Portals", StringComparison.Ordinal) || key.EndsWith("Enable Faster Dungeons", StringComparison.Ordinal) || key.EndsWith("Enable Teleport Diagnostics", StringComparison.Ordinal);
                 // values and defaults must hold every key of the scope, or the indexer throws
                 // KeyNotFoundException. Diagnostics gets its own group even though its key sits
                 // under General. Keys that are neither toggles nor numbers become enums with
                 // allowed values.
-                var d = new ConfigurationDescriptor
+                var descriptor = new ConfigurationDescriptor
                 {
                     StableId = "cfg:" + key, Scope = scope,
                     Group = key == "General/Enable Teleport Diagnostics" ? "Diagnostics" : key.Substring(0, key.IndexOf('/')),
-                    Label = part, Help = HelpFor(key), ValueYaml = values[key], DefaultYaml = defaults[key],
+                    Label = label, Help = HelpFor(key), ValueYaml = values[key], DefaultYaml = defaults[key],
                     Kind = toggle ? "Toggle" : numeric ? "Number" : "Enum",
                     Minimum = numeric ? 0d : null, Maximum = numeric ? 2d : null,
                 };
-                if (key == "General/Force Server Config") d.AllowedValues.AddRange(new[] { "Off", "On" });
-                if (key == "Safety/Arrival Safety") d.AllowedValues.AddRange(new[] { "FullWorld", "TerrainOnly", "Immediate" });
-                descriptors.Add(d);
+                if (key == "General/Force Server Config") descriptor.AllowedValues.AddRange(new[] { "Off", "On" });
+                if (key == "Safety/Arrival Safety") descriptor.AllowedValues.AddRange(new[] { "FullWorld", "TerrainOnly", "Immediate" });
+                descriptors.Add(descriptor);
             }
             return descriptors;
         }
