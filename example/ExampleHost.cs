@@ -16,7 +16,7 @@ namespace QuickTeleport.Example
     public sealed class ExampleHost : IDisposable
     {
         public const float FrameTime = 1f / 60f;
-        public const string Usage = "Commands: portal X Z | dungeon X Z | goto X Z | map X Z | rpc X Z | ui JSON | frames N | quit";
+        public const string Usage = "Commands: portal X Z | dungeon X Z | goto X Z | map X Z | rpc X Z | begin <teleport> | wait | ui JSON | frames N | quit";
         private const float MaxTeleportSeconds = 30f;
         // A remote destination streams in: its zone loads a few frames after the player is placed there,
         // then its objects arrive one by one.
@@ -83,12 +83,16 @@ namespace QuickTeleport.Example
                 case "frames" when words.Length == 2 && int.TryParse(words[1], out var count) && count >= 0:
                     RunFrames(count);
                     return true;
-                case "goto":
-                case "portal" or "dungeon" or "map" or "rpc" when TryReadPoint(words, out _):
+                case "begin" when words.Length > 1 && IsTeleport(words[1..]):
+                    var teleport = line.Trim().Substring("begin".Length).Trim();
+                    Console.WriteLine(teleport + ": " + (Begin(teleport) ? "under way" : "refused by the game"));
+                    return true;
+                case "wait":
+                    Console.WriteLine(Player.m_teleporting ? "arrived after " + Seconds(RunUntilArrived()) + " s" : "no teleport is under way");
+                    return true;
+                case var _ when IsTeleport(words):
                     var seconds = Teleport(line);
-                    Console.WriteLine(line.Trim() + ": " + (seconds.HasValue
-                        ? "arrived after " + seconds.Value.ToString("0.000", CultureInfo.InvariantCulture) + " s"
-                        : "refused by the game"));
+                    Console.WriteLine(line.Trim() + ": " + (seconds.HasValue ? "arrived after " + Seconds(seconds.Value) + " s" : "refused by the game"));
                     return true;
                 default:
                     Console.WriteLine(Usage);
@@ -178,6 +182,11 @@ namespace QuickTeleport.Example
             _loaded = false;
             CallPlugin("OnDestroy");
         }
+
+        private static bool IsTeleport(string[] words) =>
+            words[0] == "goto" || words[0] is "portal" or "dungeon" or "map" or "rpc" && TryReadPoint(words, out _);
+
+        private static string Seconds(float seconds) => seconds.ToString("0.000", CultureInfo.InvariantCulture);
 
         private static bool TryReadPoint(string[] words, out Vector3 point)
         {

@@ -1,7 +1,8 @@
 // Stand-in for ServerSync, the library that syncs settings with the game server, which cannot be had
-// here. It plays the server's side and keeps the registrations; nothing is sent. Compiled into the
-// plugin beside src/ServerSync/BranomexConfigurationAdapters.cs.
+// here. It plays the server's side and keeps and logs the registrations; nothing is sent. Compiled
+// into the plugin beside src/ServerSync/BranomexConfigurationAdapters.cs.
 using BepInEx.Configuration;
+using BepInEx.Logging;
 using System;
 using System.Collections.Generic;
 
@@ -9,6 +10,7 @@ namespace ServerSync
 {
     internal sealed class ConfigSync
     {
+        private static readonly ManualLogSource Log = Logger.CreateLogSource("ServerSync");
         private readonly Dictionary<ConfigDefinition, OwnConfigEntryBase> _configEntries = new Dictionary<ConfigDefinition, OwnConfigEntryBase>();
 
         public ConfigSync(string name)
@@ -35,12 +37,14 @@ namespace ServerSync
         {
             var syncedEntry = new SyncedConfigEntry<T>(configEntry);
             _configEntries[configEntry.Definition] = syncedEntry;
+            Log.LogInfo(Name + " syncs " + configEntry.Definition.Section + "/" + configEntry.Definition.Key + " from the server.");
             return syncedEntry;
         }
 
         public void AddLockingConfigEntry<T>(ConfigEntry<T> lockingConfig)
         {
             LockingConfigEntry = lockingConfig;
+            Log.LogInfo(Name + " enforces the server's values while " + lockingConfig.Definition.Key + " is On.");
         }
     }
 
